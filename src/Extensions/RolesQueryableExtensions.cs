@@ -9,7 +9,7 @@ namespace PublisherBackend.UserManagement.Extensions;
 
 public static class RolesQueryableExtensions
 {
-    public static async Task<bool> EnsureRolesExists(this IQueryable<Role> source, IEnumerable<string> roles, CancellationToken ct = default)
+    public static async Task<bool> EnsureRolesExists(this IQueryable<Storage.Models.Role> source, IEnumerable<string> roles, CancellationToken ct = default)
     {
         // Duplicates break the equality: names "a","a" with one matching row give 1 != 2, so
         // false, while an empty list gives 0 == 0, so true.

@@ -285,6 +285,7 @@ namespace PublisherBackend.UserManagement.User
             {
                 var requestRoles = await _userManager.GetRolesAsync(user);
                 await _userManager.RemoveFromRolesAsync(user, requestRoles);
+                await _tokenUserCacheManager.RemoveUserFromAllowedCacheIfNotInRoles(user.Email, await _userManager.GetRolesAsync(user));
             }
             
             // UpdatedAt is stamped on every call, even when the request changed nothing. The
@@ -322,9 +323,9 @@ namespace PublisherBackend.UserManagement.User
             // names and the source is not enumerated twice.
             var rolesArray = roles.ToArray();
             
-            // Every name must already exist as a role. Otherwise a ValidationException with an "@"
-            // failure is thrown and nothing is added.
-            if (!await _dbContext.Roles.EnsureRolesExists(rolesArray))
+            // Every name must already exist as a role of this publisher. Otherwise a
+            // ValidationException with an "@" failure is thrown and nothing is added.
+            if (!await _dbContext.Roles.Where(x => x.PublisherId == publisherId).EnsureRolesExists(rolesArray))
                 throw new ValidationException(new []{new FluentValidation.Results.ValidationFailure("@", "invalid")});
             
             await _userManager.AddToRolesAsync(user, rolesArray);
