@@ -140,6 +140,9 @@ public class UsersManagerTests : DatabaseTest
         Assert.Empty(cleared.Roles);
         Assert.False(Cache.TryGetValue(email, out _));
         Assert.Equal("Annie", (await Stored(user.Id)).Name);
+
+        await Users.Update(user.Id, new UpdateUserRequest(null!, Email("Annie"), null!, null!), PublisherId);
+        Assert.Equal(user.Id, (await Users.Get(Email("Annie"), PublisherId)).Id);
     }
 
     [Fact]

@@ -17,6 +17,7 @@ using Core.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Identity;
 using OtpNet;
+using System.Text.RegularExpressions;
 using PublisherBackend.UserManagement.Identity;
 using PublisherBackend.Storage;
 using PublisherBackend.UserManagement.Extensions;
@@ -131,11 +132,12 @@ namespace PublisherBackend.UserManagement.User
         
         public async Task<UserInfo> Get(string userName, Guid publisherId, CancellationToken ct = default)
         {
-            // The whole name is compared case-insensitively with ILike, so "ANN" finds "ann". When
-            // no user matches, FirstOrDefaultAsync yields Guid.Empty, and the lookup by id then
-            // throws NotFoundException unless a row has that id.
+            // The whole name is compared case-insensitively with ILike, so "ANN" finds "ann", and
+            // "%", "_" and "\" are escaped to match only themselves. When no user matches,
+            // FirstOrDefaultAsync yields Guid.Empty, and the lookup by id then throws
+            // NotFoundException unless a row has that id.
             var userId = await _dbContext.Users
-                .Where(o => EF.Functions.ILike(o.UserName!, userName) && o.PublisherId == publisherId)
+                .Where(o => EF.Functions.ILike(o.UserName!, Regex.Replace(userName, @"[\\%_]", @"\$0"), @"\") && o.PublisherId == publisherId)
                 .Select(o => o.Id)
                 .FirstOrDefaultAsync(ct);
             return await Get(userId, publisherId, ct);
@@ -211,9 +213,10 @@ namespace PublisherBackend.UserManagement.User
                 throw new ValidationException(new []{new FluentValidation.Results.ValidationFailure("@", "invalid")});
             }
 
-            // Null roles skip role assignment.
-            if (request.Roles != null)
-                await _userManager.AddToRolesAsync(newUser, request.Roles);
+            // Null roles skip role assignment. A failed assignment throws before the commit, so
+            // the user is rolled back too.
+            if (request.Roles != null && !(await _userManager.AddToRolesAsync(newUser, request.Roles)).Succeeded)
+                throw new ValidationException(new []{new FluentValidation.Results.ValidationFailure("@", "invalid")});
 
             await transaction.CommitAsync();
             
@@ -243,9 +246,11 @@ namespace PublisherBackend.UserManagement.User
             if (!string.IsNullOrWhiteSpace(request.Email))
             {
                 user.Email = request.Email;
-                // After Email changes, the normalized copy used for Identity lookups is recomputed
-                // to match.
+                user.UserName = request.Email;
+                // After Email and the user name that doubles it change, the normalized copies used
+                // for Identity lookups are recomputed to match.
                 await _userManager.UpdateNormalizedEmailAsync(user);
+                await _userManager.UpdateNormalizedUserNameAsync(user);
             }
             
             // The password is hashed with the manager's own hasher, so sign-in verification uses
@@ -356,12 +361,14 @@ namespace PublisherBackend.UserManagement.User
             // Unlike Get by name, this lookup matches the user name with plain equality, not
             // ILike.
             var user = await _dbContext.Users.FirstOrDefaultAsync(x => x.PublisherId == publisherId && x.UserName == userName, ct);
+            if (user is null)
+                throw new NotFoundException();
             // 20 random bytes (160 bits) encode to a 32-character Base32 secret. Each call
             // replaces the stored secret, so an authenticator set up from an earlier QR code stops
             // producing valid pins.
             var key = KeyGeneration.GenerateRandomKey(20);
             var base32Secret = Base32Encoding.ToString(key);
-            user!.SecretCodeFor2FA = base32Secret;
+            user.SecretCodeFor2FA = base32Secret;
             // The secret is saved before the image is built, so pins are checked against it as
             // soon as the QR code is returned.
             await _dbContext.SaveChangesAsync(ct);
@@ -378,18 +385,22 @@ namespace PublisherBackend.UserManagement.User
         public async Task<bool> CheckIfPinFor2FAIsValidAsync(Guid publisherId, string userName, string pin, CancellationToken ct)
         {
             var user = await _dbContext.Users.FirstOrDefaultAsync(x => x.PublisherId == publisherId && x.UserName == userName, ct);
+            if (user is null)
+                throw new NotFoundException();
             // The stored Base32 secret is decoded back to the key bytes. Totp then uses the
             // library defaults of 30-second steps and six digits, VerifyTotp checks the pin
             // against the current time window, and the matched step is discarded.
-            var totp = new Totp(Base32Encoding.ToBytes(user!.SecretCodeFor2FA));
+            var totp = new Totp(Base32Encoding.ToBytes(user.SecretCodeFor2FA));
             return totp.VerifyTotp(pin, out _);
         }
 
         public async Task<bool> CheckIfUserHasSecretCodeFor2FAAsync(Guid publisherId, string userName, CancellationToken ct)
         {
             var user = await _dbContext.Users.FirstOrDefaultAsync(x => x.PublisherId == publisherId && x.UserName == userName, ct);
+            if (user is null)
+                throw new NotFoundException();
             // Returns true once GenerateQrFor2FAAsync has stored a secret for this user.
-            return user!.SecretCodeFor2FA is not null;
+            return user.SecretCodeFor2FA is not null;
         }
     }
 }

@@ -4,6 +4,7 @@
  */
 using PublisherBackend.UserManagement.Contracts.SecretCodeFor2FA.DeleteSecretCode;
 using PublisherBackend.Storage;
+using Core.Exceptions;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
@@ -22,10 +23,13 @@ public class CommandHandler : AsyncRequestHandler<Command>
     protected override async Task Handle(Command request, CancellationToken ct)
     {
         var user = await _dbContext.Users.FirstOrDefaultAsync(x => x.PublisherId == request.PublisherId && x.UserName == request.UserName, ct);
+
+        if (user is null)
+            throw new NotFoundException();
                 
         // The change is made on a tracked entity, and only the SaveChangesAsync call below writes
         // it to the database.
-        user!.SecretCodeFor2FA = null;
+        user.SecretCodeFor2FA = null;
 
         await _dbContext.SaveChangesAsync(ct);
     }
