@@ -262,12 +262,12 @@ namespace PublisherBackend.UserManagement.User
             // role, and a non-empty array becomes the exact new set.
             if (request.Roles?.Length > 0)
             {
-                var requestRoles = await _userManager.GetRolesAsync(user);
+                var currentRoles = await _userManager.GetRolesAsync(user);
                 
                 // A full outer join on role name gives the diff. With current [Admin, Viewer] and
                 // requested [Viewer, Editor], Admin is removed, Editor is added and Viewer is
                 // untouched.
-                foreach (var joinResult in requestRoles.FullOuterJoin(request.Roles,
+                foreach (var joinResult in currentRoles.FullOuterJoin(request.Roles,
                              current => current,
                              requested => requested,
                              (current, requested, _) => (current, requested)))
@@ -288,8 +288,8 @@ namespace PublisherBackend.UserManagement.User
             
             else if (request.Roles?.Length == 0)
             {
-                var requestRoles = await _userManager.GetRolesAsync(user);
-                await _userManager.RemoveFromRolesAsync(user, requestRoles);
+                var currentRoles = await _userManager.GetRolesAsync(user);
+                await _userManager.RemoveFromRolesAsync(user, currentRoles);
                 await _tokenUserCacheManager.RemoveUserFromAllowedCacheIfNotInRoles(user.Email, await _userManager.GetRolesAsync(user));
             }
             
